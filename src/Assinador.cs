@@ -1,0 +1,6 @@
+namespace Assinador
+{
+    public class Assinador
+    {
+    }
+}
