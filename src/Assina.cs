@@ -130,6 +130,11 @@ namespace Assinador
                 // Carregando o Elemeto Signature
                 XmlNodeList nodeList = doc.GetElementsByTagName("Signature");
 
+                if (nodeList.Count <= 0)
+                {
+                    return 6;
+                }
+
                 //Criar um "NameSpaceManager" para permitir o uso do XPath sobre um documento XMLSECURITY
                 XmlDocument doc2 = new XmlDocument();
                 XmlNamespaceManager xmlnsmng = new XmlNamespaceManager(doc2.NameTable);
@@ -148,7 +153,7 @@ namespace Assinador
                 arq.Close();
 
                 //Carrega o arquivo para uma variavel X509Certificated2
-                X509Certificate2 cert = new X509Certificate2(saida + ".cer");
+                X509Certificate2 cert = new X509Certificate2(Convert.FromBase64String(File.ReadAllText(saida + ".cer")));
 
                 //Cria um novo objeto Store com nome Recip onde ficarão os certificados dos emitentes(caso seja ICP	diferente)
                 X509Store store = new X509Store("Recip", StoreLocation.CurrentUser);
@@ -164,11 +169,7 @@ namespace Assinador
                 //5 -> Assinatura Inválida
                 //4 -> Assinatura Válida
 
-                if (nodeList.Count <= 0)
-                {
-                    return 6;
-                }
-                else if (nodeList.Count >= 2)
+                if (nodeList.Count >= 2)
                 {
                     return 7;
                 }

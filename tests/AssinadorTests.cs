@@ -103,6 +103,27 @@ namespace Assinador.Tests
         }
 
         [Fact]
+        public void Verificar()
+        {
+            string pasta = NovaPasta();
+            Assert.Equal("2", Executar(pasta, "-assinar", "in.xml", "ass.xml", "Com Chave"));
+            Assert.Equal("4", Executar(pasta, "-verificar", "ass.xml", "v.xml"));
+            X509Certificate2 cert = new X509Certificate2(Convert.FromBase64String(File.ReadAllText(Path.Combine(pasta, "v.xml.cer"))));
+            Assert.Equal("CN=Com Chave", cert.Subject);
+            Assert.NotEmpty(Directory.GetFiles(Path.Combine(Home, ".config/.mono/certs/Recip")));
+
+            string assinado = File.ReadAllText(Path.Combine(pasta, "ass.xml"));
+            File.WriteAllText(Path.Combine(pasta, "alterado.xml"), assinado.Replace("ABC123", "ABC124"));
+            Assert.Equal("5", Executar(pasta, "-verificar", "alterado.xml", "a.xml"));
+
+            Assert.Equal("6", Executar(pasta, "-verificar", "in.xml", "n.xml"));
+
+            string assinatura = assinado.Substring(assinado.IndexOf("<Signature"), assinado.IndexOf("</Signature>") + 12 - assinado.IndexOf("<Signature"));
+            File.WriteAllText(Path.Combine(pasta, "duas.xml"), assinado.Replace("</Selos>", assinatura + "</Selos>"));
+            Assert.Equal("7", Executar(pasta, "-verificar", "duas.xml", "d.xml"));
+        }
+
+        [Fact]
         public void Criptografar()
         {
             string pasta = NovaPasta();
