@@ -271,8 +271,11 @@ namespace Assinador
                 // Carrega o XML Passado na variavel
                 doc.Load(entrada);
 
+                // Registra o aes256-cbc, que o Mono nao conhece
+                CryptoConfig.AddAlgorithm(typeof(RijndaelManaged), EncryptedXml.XmlEncAES256Url);
+
                 // Cria um obj EncryptedXml
-                EncryptedXml xmlEncr = new EncryptedXml(doc);
+                EncryptedXml xmlEncr = new XmlCriptografado(doc);
 
                 try
                 {

@@ -138,6 +138,19 @@ namespace Assinador.Tests
         }
 
         [Fact]
+        public void Descriptografar()
+        {
+            string pasta = NovaPasta();
+            Assert.Equal("9", Executar(pasta, "-criptografar", "in.xml", "enc.xml", "Com Chave"));
+            Assert.Equal("13", Executar(pasta, "-descriptografar", "enc.xml", "dec.xml"));
+            Assert.Equal(Entrada.Trim(), File.ReadAllText(Path.Combine(pasta, "dec.xml")).Trim());
+
+            Assert.Equal("9", Executar(pasta, "-criptografar", "in.xml", "encsem.xml", "Sem Chave"));
+            Assert.Equal("14", Executar(pasta, "-descriptografar", "encsem.xml", "dec14.xml"));
+            Assert.Equal("12", Executar(pasta, "-descriptografar", "naoexiste.xml", "dec12.xml"));
+        }
+
+        [Fact]
         public void ArgumentosInvalidos()
         {
             Assert.Equal("", Executar(NovaPasta(), "-outra", "in.xml", "out.xml"));
