@@ -148,7 +148,7 @@ namespace Assinador
                 XmlNode certNode = signatureNode.SelectSingleNode("//Sg:X509Certificate", xmlnsmng);
 
                 //cria o arquivo certificado digital a partir do conteudo do certificado digital assinado
-                StreamWriter arq = new StreamWriter(saida + ".cer", true);
+                StreamWriter arq = new StreamWriter(saida + ".cer", false);
                 arq.Write(certNode.InnerText, Environment.NewLine);
                 arq.Close();
 

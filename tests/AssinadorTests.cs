@@ -108,6 +108,8 @@ namespace Assinador.Tests
             string pasta = NovaPasta();
             Assert.Equal("2", Executar(pasta, "-assinar", "in.xml", "ass.xml", "Com Chave"));
             Assert.Equal("4", Executar(pasta, "-verificar", "ass.xml", "v.xml"));
+            // Verificar de novo com a mesma saida regrava o .cer
+            Assert.Equal("4", Executar(pasta, "-verificar", "ass.xml", "v.xml"));
             X509Certificate2 cert = new X509Certificate2(Convert.FromBase64String(File.ReadAllText(Path.Combine(pasta, "v.xml.cer"))));
             Assert.Equal("CN=Com Chave", cert.Subject);
             Assert.NotEmpty(Directory.GetFiles(Path.Combine(Home, ".config/.mono/certs/Recip")));
