@@ -17,16 +17,15 @@ namespace Assinador
 
         static void Main(string[] args)
         {
-            String[] param, param2 = new string[2];
+            String[] param, param2;
 
             int Retorno = 0;
-            int intArgs = args.Length;
 
-            char delimiterChars = Convert.ToChar("=");
+            char delimiterChar = '=';
 
             Console.WriteLine("NORTEVIA SOLUCOES");
             
-            if (intArgs == 3)
+            if (args.Length == 3)
             {
                 Assina Assinador = new Assina();
                 if (File.Exists("ws_retorno.cer"))
@@ -38,37 +37,37 @@ namespace Assinador
 
                 if (args[0] == "-assinar" || args[0] == "-verificar" || args[0] == "-criptografar" || args[0] == "-descriptografar")
                 {
-                    param = args[1].Split(delimiterChars);
-                    param2 = args[2].Split(delimiterChars);
+                    param = args[1].Split(delimiterChar);
+                    param2 = args[2].Split(delimiterChar);
 
                     if (param[0] == "-entrada" && param2[0] == "-saida")
                     { 
-                        switch (args[0].ToString())
+                        switch (args[0])
                         {
                             case "-assinar":
-                                Assinador.entrada = param[1].ToString();
-                                Assinador.saida = param2[1].ToString();
+                                Assinador.entrada = param[1];
+                                Assinador.saida = param2[1];
                                 Retorno = Assinador.assinar();
                                 result.Write(Retorno.ToString(), Environment.NewLine);
                                 result.Close();
                                 break;
                             case "-verificar":
-                                Assinador.entrada = param[1].ToString();
-                                Assinador.saida = param2[1].ToString();
+                                Assinador.entrada = param[1];
+                                Assinador.saida = param2[1];
                                 Retorno = Assinador.verificaAssinatura();
                                 result.Write(Retorno.ToString(), Environment.NewLine);
                                 result.Close();
                                 break;
                             case "-criptografar":
-                                Assinador.entrada = param[1].ToString();
-                                Assinador.saida = param2[1].ToString();
+                                Assinador.entrada = param[1];
+                                Assinador.saida = param2[1];
                                 Retorno = Assinador.criptografar();
                                 result.Write(Retorno.ToString(), Environment.NewLine);
                                 result.Close();
                                 break;
                             case "-descriptografar":
-                                Assinador.entrada = param[1].ToString();
-                                Assinador.saida = param2[1].ToString();
+                                Assinador.entrada = param[1];
+                                Assinador.saida = param2[1];
                                 Retorno = Assinador.descriptografar();
                                 result.Write(Retorno.ToString(), Environment.NewLine);
                                 result.Close();
