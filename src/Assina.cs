@@ -144,8 +144,8 @@ namespace Assinador
                 doc2.XmlResolver = null;
                 doc2.Load(entrada);
 
-                XmlNode signatureNode = doc2.SelectSingleNode("Selos");
-                XmlNode certNode = signatureNode.SelectSingleNode("//Sg:X509Certificate", xmlnsmng);
+                XmlNode selosNode = doc2.SelectSingleNode("Selos");
+                XmlNode certNode = selosNode.SelectSingleNode("//Sg:X509Certificate", xmlnsmng);
 
                 //cria o arquivo certificado digital a partir do conteudo do certificado digital assinado
                 StreamWriter arq = new StreamWriter(saida + ".cer", false);
